@@ -505,7 +505,7 @@ namespace RalvaLix
             Dictionary<string, string> d = new Dictionary<string, string>();
             using (ASCOM.Utilities.Profile p = new Profile())
             {
-                foreach (KeyValuePair i in p.RegisteredDevices(DriverType).Cast<ASCOM.Utilities.KeyValuePair>().Where(pair => pair.Key.Contains(DriverRoot)).OrderBy(o => o.Key).ToList())
+                foreach (ASCOM.Utilities.KeyValuePair i in p.RegisteredDevices(DriverType).Cast<ASCOM.Utilities.KeyValuePair>().Where(pair => pair.Key.Contains(DriverRoot)).OrderBy(o => o.Key).ToList())
                 {
                     // Each driver is created and disposed just to read its port; an exception here
                     // propagates out of Main uncaught.

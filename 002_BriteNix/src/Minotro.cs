@@ -106,7 +106,25 @@ namespace BriteNix
 
         public string Action(string ActionName, string ActionParameters)
         {
-            throw new MethodNotImplementedException();
+            switch (ActionName)
+            {
+                case "BrightnessSet":
+                    Brightness = Convert.ToInt32(ActionParameters);
+                    return string.Empty;
+                case "LampOn":
+                    LampOn();
+                    return string.Empty;
+                case "AACmd":
+                    // Leaves the lamp on when the client disconnects.
+                    TurnOffOnDisconnect = false;
+                    return string.Empty;
+                case "FirmwareVersion":
+                    return FirmwareVersion;
+                case "ProductNumber":
+                    return ((int)ProductNumber).ToString();
+                default:
+                    throw new MethodNotImplementedException();
+            }
         }
 
         public void CalibratorOff()

@@ -353,6 +353,24 @@ namespace BriteNix
         }
 
 
+        /// <summary>
+        /// Opens the port only to send "P" and parse the reply, then closes it again.
+        /// </summary>
+        internal ProductArray ReadProductType()
+        {
+            port.Open();
+            try
+            {
+                SendCmd("P");
+                WaitForRxData("P");
+                return DeviceType;
+            }
+            finally
+            {
+                port.Close();
+            }
+        }
+
         internal void Disconnect()
         {
             // The lamp is switched off only while the worker is still running, because LightOff

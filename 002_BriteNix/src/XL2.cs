@@ -88,7 +88,20 @@ namespace BriteNix
 
         public string Action(string ActionName, string ActionParameters)
         {
-            throw new MethodNotImplementedException();
+            switch (ActionName)
+            {
+                case "BrightnessSet":
+                    CalibratorOn(Convert.ToInt32(ActionParameters));
+                    return string.Empty;
+                case "LampOn":
+                    CalibratorOn(Brightness == 0 ? MaxBrightness : Brightness);
+                    return string.Empty;
+                case "AACmd":
+                    KeepLightOn();
+                    return string.Empty;
+                default:
+                    throw new MethodNotImplementedException();
+            }
         }
 
         public void CalibratorOff()
