@@ -22,6 +22,9 @@ namespace RalvaLix.Tests
 
         public Bench()
         {
+            // The driver polls on a timer that runs on the thread pool, which the test runner
+            // otherwise keeps busy enough to hold back its first ticks.
+            ThreadPool.SetMinThreads(16, 16);
             Directory.SetCurrentDirectory(folder);
             Environment.SetEnvironmentVariable("ASCOM_PROFILE", Path.Combine(folder, "profile"));
         }

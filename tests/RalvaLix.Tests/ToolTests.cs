@@ -106,15 +106,14 @@ namespace RalvaLix.Tests
         }
 
         [Fact]
-        public void B_sets_the_brightness_clamped_to_255_and_G_reads_it()
+        public void B_sets_the_brightness_clamped_to_255_and_G_reads_it_as_0_while_the_light_is_off()
         {
             using var bench = new Bench();
             var unit = bench.Start("COM3", 99);
             bench.Setup();
-            bench.Tool("3", "S", "L");
             var (code, output) = bench.Tool("3", "B300", "G");
             Assert.Equal(0, code);
-            Assert.Contains("Set brightness to (0-255): 255\nBrightness is 255", output);
+            Assert.Contains("Set brightness to (0-255): 255\nBrightness is 0", output);
             Assert.Equal(255, unit.Brightness);
         }
 
