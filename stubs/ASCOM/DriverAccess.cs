@@ -20,15 +20,17 @@ namespace ASCOM.DriverAccess
             instance = Activator.CreateInstance(FindDriver(deviceProgId));
         }
 
+        private IAscomDriver Driver => (IAscomDriver)instance;
+
         private protected ICoverCalibratorV1 CoverCalibratorDriver => (ICoverCalibratorV1)instance;
 
         public bool Connected
         {
-            get => ((IAscomDriver)instance).Connected;
-            set => ((IAscomDriver)instance).Connected = value;
+            get => Driver.Connected;
+            set => Driver.Connected = value;
         }
 
-        public string Action(string ActionName, string ActionParameters) => ((IAscomDriver)instance).Action(ActionName, ActionParameters);
+        public string Action(string ActionName, string ActionParameters) => Driver.Action(ActionName, ActionParameters);
 
         public void SetupDialog()
         {
@@ -42,7 +44,7 @@ namespace ASCOM.DriverAccess
             }
         }
 
-        public void Dispose() => ((IAscomDriver)instance).Dispose();
+        public void Dispose() => Driver.Dispose();
 
         private static Type FindDriver(string progId)
         {

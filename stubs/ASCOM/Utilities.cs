@@ -40,8 +40,9 @@ namespace ASCOM.Utilities
         {
             var values = Read(DriverID);
             values[Name] = Value;
-            Directory.CreateDirectory(Path.GetDirectoryName(FileOf(DriverID)));
-            File.WriteAllLines(FileOf(DriverID), values.Select(v => v.Key + "=" + v.Value));
+            var path = FileOf(DriverID);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllLines(path, values.Select(v => v.Key + "=" + v.Value));
         }
 
         public void Dispose() { }

@@ -25,6 +25,7 @@ namespace UnitStandIn
         private readonly int productCode;
         private readonly int firmware;
         private readonly bool dmx;
+        private readonly bool hasCover;
         private readonly TextWriter log;
         private readonly FileStream master;
         private readonly int slave;
@@ -45,7 +46,8 @@ namespace UnitStandIn
             this.dmx = dmx;
             this.log = log ?? TextWriter.Null;
             serialNumber = "SI" + comPort;
-            cover = productCode == 99 || productCode == 98 ? 1 : 0;
+            hasCover = productCode == 99 || productCode == 98;
+            cover = hasCover ? 1 : 0;
 
             int fd = posix_openpt(O_RDWR | O_NOCTTY);
             if (fd < 0 || grantpt(fd) != 0 || unlockpt(fd) != 0) { throw new IOException("No pseudo-terminal could be opened."); }
@@ -93,59 +95,56 @@ namespace UnitStandIn
             char letter = command[1];
             string argument = command.Substring(2);
             int value = 0;
-            lock (this)
+            switch (letter)
             {
-                switch (letter)
-                {
-                    case 'P':
-                    case 'R':
-                        break;
-                    case 'S':
-                        if (DateTime.Now >= moveEnds) { cover = coverTarget; moveEnds = DateTime.MaxValue; }
-                        value = (moveEnds != DateTime.MaxValue ? 100 : 0) + (LampOn ? 10 : 0) + cover;
-                        break;
-                    case 'O':
-                    case 'C':
-                        if (productCode == 99 || productCode == 98)
-                        {
-                            coverTarget = letter == 'O' ? 2 : 1;
-                            moveEnds = DateTime.Now + MoveTime;
-                            if (letter == 'O') { LampOn = false; }
-                        }
-                        break;
-                    case 'H':
-                        if (moveEnds != DateTime.MaxValue) { cover = 0; moveEnds = DateTime.MaxValue; }
-                        break;
-                    case 'L':
-                        LampOn = true;
-                        break;
-                    case 'D':
-                        LampOn = false;
-                        break;
-                    case 'B':
-                        if (!int.TryParse(argument, out int level)) { return null; }
-                        Brightness = Math.Min(level, 255);
-                        value = Brightness;
-                        break;
-                    case 'J':
-                        value = Brightness;
-                        break;
-                    case 'V':
-                        value = firmware;
-                        break;
-                    case 'T':
-                        // T000 turns current sense on, T170 off; any other value only asks.
-                        if (argument == "000" || argument == "170") { currentSense = argument == "000"; }
-                        value = currentSense ? 1 : 0;
-                        break;
-                    case 'U':
-                        // U170 reverses the motor, U000 sets it back; any other value only asks.
-                        if (argument == "000" || argument == "170") { reverseMotor = argument == "170"; }
-                        value = reverseMotor ? 1 : 0;
-                        break;
-                    default:
-                        return null;
-                }
+                case 'P':
+                case 'R':
+                    break;
+                case 'S':
+                    if (DateTime.Now >= moveEnds) { cover = coverTarget; moveEnds = DateTime.MaxValue; }
+                    value = (moveEnds != DateTime.MaxValue ? 100 : 0) + (LampOn ? 10 : 0) + cover;
+                    break;
+                case 'O':
+                case 'C':
+                    if (hasCover)
+                    {
+                        coverTarget = letter == 'O' ? 2 : 1;
+                        moveEnds = DateTime.Now + MoveTime;
+                        if (letter == 'O') { LampOn = false; }
+                    }
+                    break;
+                case 'H':
+                    if (moveEnds != DateTime.MaxValue) { cover = 0; moveEnds = DateTime.MaxValue; }
+                    break;
+                case 'L':
+                    LampOn = true;
+                    break;
+                case 'D':
+                    LampOn = false;
+                    break;
+                case 'B':
+                    if (!int.TryParse(argument, out int level)) { return null; }
+                    Brightness = Math.Min(level, 255);
+                    value = Brightness;
+                    break;
+                case 'J':
+                    value = Brightness;
+                    break;
+                case 'V':
+                    value = firmware;
+                    break;
+                case 'T':
+                    // T000 turns current sense on, T170 off; any other value only asks.
+                    if (argument == "000" || argument == "170") { currentSense = argument == "000"; }
+                    value = currentSense ? 1 : 0;
+                    break;
+                case 'U':
+                    // U170 reverses the motor, U000 sets it back; any other value only asks.
+                    if (argument == "000" || argument == "170") { reverseMotor = argument == "170"; }
+                    value = reverseMotor ? 1 : 0;
+                    break;
+                default:
+                    return null;
             }
             return "*" + letter + productCode.ToString("00") + value.ToString("000") + "\n";
         }
