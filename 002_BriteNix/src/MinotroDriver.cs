@@ -105,6 +105,7 @@ namespace BriteNix
                 break;
             }
 
+            LampOn = false;
             // The worker must be running from here on, because every later request only queues a
             // command.
             InitMonitorThread();
@@ -159,7 +160,6 @@ namespace BriteNix
             {
                 Logging.Warning("Failed to load current sense setting.");
             }
-            LampOn = false;
 
 
         }

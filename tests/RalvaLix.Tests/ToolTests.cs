@@ -106,15 +106,16 @@ namespace RalvaLix.Tests
         }
 
         [Fact]
-        public void B_sets_the_brightness_clamped_to_255_and_G_reads_it_as_0_while_the_light_is_off()
+        public void B_sets_the_brightness_clamped_to_255_and_G_reads_it_from_the_lit_lamp()
         {
             using var bench = new Bench();
             var unit = bench.Start("COM3", 99);
             bench.Setup();
-            var (code, output) = bench.Tool("3", "B300", "G");
-            Assert.Equal(0, code);
-            Assert.Contains("Set brightness to (0-255): 255\nBrightness is 0", output);
+            bench.Tool("3", "S", "B300", "L");
             Assert.Equal(255, unit.Brightness);
+            var (code, output) = bench.Tool("3", "G");
+            Assert.Equal(0, code);
+            Assert.Contains("Brightness is 255", output);
         }
 
         [Fact]
