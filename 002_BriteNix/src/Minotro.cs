@@ -231,6 +231,7 @@ namespace BriteNix
 
         public void Dispose()
         {
+            minotro.Dispose();
         }
 
         public void HaltCover()

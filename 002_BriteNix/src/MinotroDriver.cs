@@ -267,6 +267,7 @@ namespace BriteNix
                     // run on the port at a time.
                     if (timeToSendNextCommand)
                     {
+                        timeToSendNextCommand = false;
                         string str = string.Empty;
                         lock (LockObj)
                         {
@@ -397,6 +398,7 @@ namespace BriteNix
                 Logging.Error(ex.Message);
             }
             StopReceiveThread();
+            refreshTimer.Enabled = false;
         }
 
         #region Helpers
@@ -648,9 +650,7 @@ namespace BriteNix
         {
             SendAndGetResponse("L");
             int i = 0;
-            // This waits on a queued "S", not the "L" just queued, so it can return before the
-            // lamp command is sent.
-            while (pendingCommands.Contains("S") && i < 100) { i++; Thread.Sleep(1); }
+            while (pendingCommands.Contains("L") && i < 100) { i++; Thread.Sleep(1); }
             LampOn = true;
         }
 

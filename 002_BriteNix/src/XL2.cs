@@ -150,6 +150,7 @@ namespace BriteNix
 
         public void Dispose()
         {
+            controller.Disconnect();
         }
 
         public void HaltCover()

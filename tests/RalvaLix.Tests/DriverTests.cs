@@ -36,6 +36,11 @@ namespace RalvaLix.Tests
 
             minotro.Connected = false;
             Assert.False(minotro.Connected);
+
+            // Disposed while connected, it releases the port.
+            minotro = Connect("COM3");
+            minotro.Dispose();
+            Assert.False(minotro.Connected);
         }
 
         [Fact]

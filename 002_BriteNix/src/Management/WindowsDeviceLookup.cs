@@ -316,7 +316,8 @@ namespace BriteNix.Management
             using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE Caption like '%(COM%'"))
             {
                 var deviceNames = SerialPort.GetPortNames();
-                var mngmtObjs = searcher.Get().Cast<ManagementBaseObject>().ToList();
+                using var results = searcher.Get();
+                var mngmtObjs = results.Cast<ManagementBaseObject>().ToList();
                 foreach (var managementBaseObject in mngmtObjs)
                 {
                     string realName = string.Empty;
@@ -336,6 +337,7 @@ namespace BriteNix.Management
 
                     r.Add(new Tuple<string, string>(realName, managementBaseObject.Properties.Cast<PropertyData>()
                         .FirstOrDefault(p => p.Name == "DeviceID").Value.ToString()));
+                    managementBaseObject.Dispose();
                 }
             }
 

@@ -96,13 +96,13 @@ namespace BriteNix.Device.XL2
                 if (counter++ > 100000)
                     break; //hack to stop infinite looping
             }
-            // A write failure is only printed to the console. The method waits 26 ms and returns
-            // without throwing.
+            // A write failure is printed to the console; the method waits 26 ms and throws, so the
+            // caller does not take the frame as sent.
             if (Write(buffer, buffer.Length) != buffer.Length)
             {
                 //wait 26ms
                 Thread.Sleep(26);
-                return;
+                throw new Exception($"DMX frame write failed.");
             }
 
             Thread.Sleep(25); //wait minumum of 25ms for transmit
@@ -124,7 +124,7 @@ namespace BriteNix.Device.XL2
 
         /// <summary>
         /// Sends brightness 0 before closing when TurnOffOnDisconnect is set. Errors are logged,
-        /// and Connected is cleared either way.
+        /// and the port is closed and Connected cleared either way.
         /// </summary>
         internal void Disconnect()
         {
@@ -133,7 +133,6 @@ namespace BriteNix.Device.XL2
                 if (TurnOffOnDisconnect)
                     SetPannelBrightness(0);
 
-                myPort.Close();
                 Logging.Information($"Disconnected from XL2");
             }
             catch (Exception ex)
@@ -142,6 +141,7 @@ namespace BriteNix.Device.XL2
             }
             finally
             {
+                myPort.Close();
                 Connected = false;
             }
         }
