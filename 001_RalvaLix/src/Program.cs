@@ -96,6 +96,7 @@ namespace RalvaLix
                         deviceMotor = new CoverCalibrator(keyValue.Key);
                         Resp.Append(deviceMotor.Action("DeviceNameRaw", string.Empty).Replace(" ", ""));
                         Resp.Append(" on " + keyValue.Value + ",\n");
+                        deviceMotor.Dispose();
                     }
                 }
                 else
@@ -182,13 +183,13 @@ namespace RalvaLix
                 return -1;
             }
 
-            // With exactly one registered device the fixed driver ID is opened instead of the list
-            // key; with several, the key whose COM port matches is used, and First() cannot fail
-            // because retVal already proved a match exists.
+            // With exactly one registered device its list key is opened; with several, the key
+            // whose COM port matches is used, and First() cannot fail because retVal already
+            // proved a match exists.
             if (deviceList.Count == 1)
             {
                 // open one and only device
-                FFDevice = new CoverCalibrator(@"ASCOM.OptecMinotro.CoverCalibrator");
+                FFDevice = new CoverCalibrator(deviceList.Keys.First());
             }
             else
             {
@@ -331,6 +332,7 @@ namespace RalvaLix
                                     deviceMotor = new CoverCalibrator(keyValue.Key);
                                     Resp.Append(deviceMotor.Action("DeviceNameRaw", string.Empty).Replace(" ", ""));
                                     Resp.Append(" on " + keyValue.Value + ",\n");
+                                    deviceMotor.Dispose();
                                 }
                             }
                             else
@@ -383,152 +385,173 @@ namespace RalvaLix
             // Only the last of O, C, L or D on the command line is waited on here, because each
             // case overwrites lastClosedOpened; earlier cover moves were sent but are not
             // confirmed.
-            switch (lastClosedOpened)
+            try
             {
-                case "close":
-                    response = "Closing Flip-Flat.\r\n";
-                    if (!silentMode)
-                        Console.Write(response);
+                switch (lastClosedOpened)
+                {
+                    case "close":
+                        response = "Closing Flip-Flat.\r\n";
+                        if (!silentMode)
+                            Console.Write(response);
 
-                    persistMessage.Append(response);
-                    response = string.Empty;
+                        persistMessage.Append(response);
+                        response = string.Empty;
 
-                    csecs = 30;
-                    // Polls every sleepTime (500 ms) for at most 30 tries, about 15 seconds; csecs
-                    // is nonzero afterwards only if the cover reported Closed before the budget
-                    // ran out.
-                    while (FFDevice.CoverState != CoverStatus.Closed & csecs != 0)
-                    {
-                        Thread.Sleep(sleepTime);
-                        csecs--;
-                    }
-                    if (csecs != 0)
-                        response = "Flip-Flat closed.\r\n";
-                    else
-                        response = "Timedout while closing.\r\n";
-
-                    Console.Write(response);
-                    persistMessage.Append(response);
-                    response = string.Empty;
-                    break;
-                case "open":
-                    response = "Opening Flip-Flat.\r\n";
-                    if (!silentMode)
-                        Console.Write(response);
-                    persistMessage.Append(response);
-                    response = string.Empty;
-
-                    csecs = 30;
-                    while (FFDevice.CoverState != CoverStatus.Open & csecs != 0)
-                    {
-                        Thread.Sleep(sleepTime);
-                        csecs--;
-                    }
-                    if (csecs != 0)
-                        response = "Flip-Flat open.\r\n";
-                    else
-                        response = "Timedout while opening.\r\n";
-
-                    Console.Write(response);
-                    persistMessage.Append(response);
-                    response = string.Empty;
-                    break;
-                case "lighton":
-                    response = "Turning on Light.\r\n";
-                    if (!silentMode)
-                        Console.Write(response);
-                    persistMessage.Append(response);
-                    response = string.Empty;
-
-                    // Before lighting, a motorized cover that is not closed is closed and waited
-                    // on, so the panel is lit only after the close is attempted.
-                    if (coverOpenedClosed)
-                    {
+                        csecs = 30;
+                        // Polls every sleepTime (500 ms) for at most 30 tries, about 15 seconds; the
+                        // state is read once more after the last try.
+                        while (FFDevice.CoverState != CoverStatus.Closed & csecs != 0)
+                        {
+                            Thread.Sleep(sleepTime);
+                            csecs--;
+                        }
                         if (FFDevice.CoverState == CoverStatus.Closed)
-                        {
                             response = "Flip-Flat closed.\r\n";
-                        }
                         else
+                            response = "Timedout while closing.\r\n";
+
+                        Console.Write(response);
+                        persistMessage.Append(response);
+                        response = string.Empty;
+                        break;
+                    case "open":
+                        response = "Opening Flip-Flat.\r\n";
+                        if (!silentMode)
+                            Console.Write(response);
+                        persistMessage.Append(response);
+                        response = string.Empty;
+
+                        csecs = 30;
+                        while (FFDevice.CoverState != CoverStatus.Open & csecs != 0)
                         {
-                            response = "Flip-Flat not closed.\r\n";
-                            if (!silentMode)
-                                Console.Write(response);
-                            persistMessage.Append(response);
-                            response = string.Empty;
-
-                            FFDevice.CloseCover();
-                            response = "Closing Flip-Flat.\r\n";
-                            if (!silentMode)
-                                Console.Write(response);
-                            persistMessage.Append(response);
-                            response = string.Empty;
-
-                            csecs = 30;
-                            while (FFDevice.CoverState != CoverStatus.Closed & csecs != 0)
-                            {
-                                Thread.Sleep(sleepTime);
-                                csecs--;
-                            }
-                            if (csecs != 0)
-                                response = "Flip-Flat closed.\r\n";
-                            else
-                                response = "Timedout while Closing.\r\n";
+                            Thread.Sleep(sleepTime);
+                            csecs--;
                         }
-                    }
-                    if (!silentMode)
-                        Console.Write(response);
+                        if (FFDevice.CoverState == CoverStatus.Open)
+                            response = "Flip-Flat open.\r\n";
+                        else
+                            response = "Timedout while opening.\r\n";
 
-                    persistMessage.Append(response);
-                    // The two Action calls are made in this order before polling CalibratorState;
-                    // the L case in the argument loop only records the request, so the lamp is
-                    // switched here after all arguments are processed.
-                    FFDevice.Action("AACmd", string.Empty);
-                    FFDevice.Action("LampOn", string.Empty);
-                    csecs = 6;
-                    // The light gets at most 6 polls of 500 ms, about 3 seconds, to report Ready;
-                    // if csecs reaches 0 the loop ends and the timeout message is shown instead.
-                    while (FFDevice.CalibratorState != CalibratorStatus.Ready & csecs != 0)
+                        Console.Write(response);
+                        persistMessage.Append(response);
+                        response = string.Empty;
+                        break;
+                    case "lighton":
+                        response = "Turning on Light.\r\n";
+                        if (!silentMode)
+                            Console.Write(response);
+                        persistMessage.Append(response);
+                        response = string.Empty;
+
+                        // Before lighting, a motorized cover that is not closed is closed and waited
+                        // on, so the panel is lit only after the close is attempted.
+                        if (coverOpenedClosed)
+                        {
+                            if (FFDevice.CoverState == CoverStatus.Closed)
+                            {
+                                response = "Flip-Flat closed.\r\n";
+                            }
+                            else
+                            {
+                                response = "Flip-Flat not closed.\r\n";
+                                if (!silentMode)
+                                    Console.Write(response);
+                                persistMessage.Append(response);
+                                response = string.Empty;
+
+                                FFDevice.CloseCover();
+                                response = "Closing Flip-Flat.\r\n";
+                                if (!silentMode)
+                                    Console.Write(response);
+                                persistMessage.Append(response);
+                                response = string.Empty;
+
+                                csecs = 30;
+                                while (FFDevice.CoverState != CoverStatus.Closed & csecs != 0)
+                                {
+                                    Thread.Sleep(sleepTime);
+                                    csecs--;
+                                }
+                                if (FFDevice.CoverState == CoverStatus.Closed)
+                                    response = "Flip-Flat closed.\r\n";
+                                else
+                                    response = "Timedout while Closing.\r\n";
+                            }
+                        }
+                        if (!silentMode)
+                            Console.Write(response);
+
+                        persistMessage.Append(response);
+                        // The two Action calls are made in this order before polling CalibratorState;
+                        // the L case in the argument loop only records the request, so the lamp is
+                        // switched here after all arguments are processed.
+                        FFDevice.Action("AACmd", string.Empty);
+                        FFDevice.Action("LampOn", string.Empty);
+                        csecs = 6;
+                        // The light gets at most 6 polls of 500 ms, about 3 seconds, to report Ready;
+                        // if it is still not Ready after that, the timeout message is shown instead.
+                        while (FFDevice.CalibratorState != CalibratorStatus.Ready & csecs != 0)
+                        {
+                            Thread.Sleep(sleepTime);
+                            csecs--;
+                        }
+
+                        brightness = FFDevice.Brightness;
+
+                        if (FFDevice.CalibratorState == CalibratorStatus.Ready)
+                            response = "Light is on at brightness: " + brightness.ToString() + "\r\n";
+                        else
+                            response = "Timedout while waiting for light.\r\n";
+
+                        Console.Write(response);
+                        persistMessage.Append(response);
+                        response = string.Empty;
+                        break;
+
+                    case "lightoff":
+                        response = "Turning off light.\r\n";
+                        if (!silentMode)
+                            Console.Write(response);
+                        persistMessage.Append(response);
+                        response = string.Empty;
+
+                        csecs = 6;
+                        while (FFDevice.CalibratorState != CalibratorStatus.Off & csecs != 0)
+                        {
+                            Thread.Sleep(sleepTime);
+                            csecs--;
+                        }
+                        if (FFDevice.CalibratorState == CalibratorStatus.Off)
+                            response = "Light is off.\r\n";
+                        else
+                            response = "Timedout while waiting for light.\r\n";
+
+
+                        Console.Write(response);
+                        persistMessage.Append(response);
+                        response = string.Empty;
+
+                        break;
+                }
+            }
+            catch (Exception e)
+            {
+                // A failure while waiting disconnects and exits with -1, as in the argument loop.
+                try
+                {
+                    FFDevice.Connected = false;
+                    Console.WriteLine("WARNING\r\n" + e.Message + "\r\n");
+                    csecs = 30;
+                    while (csecs != 0)
                     {
-                        Thread.Sleep(sleepTime);
+                        Thread.Sleep(100);
                         csecs--;
                     }
-
-                    brightness = FFDevice.Brightness;
-
-                    if (csecs != 0)
-                        response = "Light is on at brightness: " + brightness.ToString() + "\r\n";
-                    else
-                        response = "Timedout while waiting for light.\r\n";
-
-                    Console.Write(response);
-                    persistMessage.Append(response);
-                    response = string.Empty;
-                    break;
-
-                case "lightoff":
-                    response = "Turning off light.\r\n";
-                    if (!silentMode)
-                        Console.Write(response);
-                    persistMessage.Append(response);
-                    response = string.Empty;
-
-                    csecs = 6;
-                    while (FFDevice.CalibratorState != CalibratorStatus.Off & csecs != 0)
-                    {
-                        Thread.Sleep(sleepTime);
-                        csecs--;
-                    }
-                    if (csecs != 0)
-                        response = "Light is off.\r\n";
-                    else
-                        response = "Timedout while waiting for light.\r\n";
-
-
-                    Console.Write(response);
-                    persistMessage.Append(response);
-                    response = string.Empty;
-
-                    break;
+                }
+                catch (Exception )
+                {
+                }
+                return -1;
             }
 
             // Disconnect before logging so the device is released even when the log cannot be

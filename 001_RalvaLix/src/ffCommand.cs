@@ -80,6 +80,7 @@ namespace RalvaLix
                         s.Append(" on ");
                         s.Append(pair.Value);
                         s.Append(",\n");
+                        dev.Dispose();
                     }
                 }
                 else
@@ -159,11 +160,10 @@ namespace RalvaLix
  
             }
 
-            // With a single registered instance the base driver ID is used instead of the key
-            // found for the port.
+            // With a single registered instance its key is used.
             if (dASCOMDrivers.Count == 1)
             {
-                ff = new CoverCalibrator("ASCOM.OptecMinotro.CoverCalibrator");
+                ff = new CoverCalibrator(dASCOMDrivers.Keys.First());
             }
             else
             {
@@ -304,6 +304,7 @@ namespace RalvaLix
                                             t.Append(" on ");
                                             t.Append(pair.Value);
                                             t.Append(",\n");
+                                            dev.Dispose();
                                         }
                                     }
                                     else
@@ -352,119 +353,141 @@ namespace RalvaLix
                 Console.Write(sb);
             }
 
-            // i counts remaining polls; reaching 0 means the wait ran out, which picks the timeout
-            // message.
+            // i counts remaining polls; the state is read once more after the wait to pick the
+            // timeout message.
             i = 0;
-            switch (NewState)
+            try
             {
-                case "close":
-                    tempMsg = "Closing Flip-Flat.\r\n";
-                    if (!SaveStatus) { Console.Write(tempMsg); }
-                    sb2.Append(tempMsg);
-                    tempMsg = string.Empty;
-                    // 30 polls of 500 ms give the cover up to about 15 s to reach its end
-                    // position.
-                    i = 30;
-                    while ((ff.CoverState != CoverStatus.Closed) && (i != 0))
-                    {
-                        Thread.Sleep(timeout);
-                        i--;
-                    }
-                    if (i != 0) { tempMsg = "Flip-Flat closed.\r\n"; } else { tempMsg = "Timedout while closing.\r\n"; }
-                    Console.Write(tempMsg);
-                    sb2.Append(tempMsg);
-                    tempMsg = string.Empty;
-                    break;
-
-                case "open":
-
-                    tempMsg = "Opening Flip-Flat.\r\n";
-                    if (!SaveStatus) { Console.Write(tempMsg); }
-                    sb2.Append(tempMsg);
-                    tempMsg = string.Empty;
-                    i = 30;
-                    while ((ff.CoverState != CoverStatus.Open) && (i != 0))
-                    {
-                        Thread.Sleep(timeout);
-                        i--;
-                    }
-                    if (i != 0) { tempMsg = "Flip-Flat open.\r\n"; } else { tempMsg = "Timedout while opening.\r\n"; }
-                    Console.Write(tempMsg);
-                    sb2.Append(tempMsg);
-                    tempMsg = string.Empty;
-                    break;
-
-                case "lighton":
-                    tempMsg = "Turning on Light.\r\n";
-                    if (!SaveStatus) { Console.Write(tempMsg); }
-                    sb2.Append(tempMsg);
-                    tempMsg = string.Empty;
-                    if (NoReporting)
-                    {
-                        // The light is switched on only with the cover closed; an open cover is
-                        // closed first.
-                        if (ff.CoverState == CoverStatus.Closed) { tempMsg = "Flip-Flat closed.\r\n"; }
-                        else
+                switch (NewState)
+                {
+                    case "close":
+                        tempMsg = "Closing Flip-Flat.\r\n";
+                        if (!SaveStatus) { Console.Write(tempMsg); }
+                        sb2.Append(tempMsg);
+                        tempMsg = string.Empty;
+                        // 30 polls of 500 ms give the cover up to about 15 s to reach its end
+                        // position.
+                        i = 30;
+                        while ((ff.CoverState != CoverStatus.Closed) && (i != 0))
                         {
-                            tempMsg = "Flip-Flat not closed.\r\n";
-                            if (!SaveStatus) { Console.Write(tempMsg); }
-                            sb2.Append(tempMsg);
-                            tempMsg = string.Empty;
-                            ff.CloseCover();
-                            tempMsg = "Closing Flip-Flat.\r\n";
-                            if (!SaveStatus) { Console.Write(tempMsg); }
-                            sb2.Append(tempMsg);
-                            tempMsg = string.Empty;
-                            i = 30;
-                            while ((ff.CoverState != CoverStatus.Closed) && (i != 0))
-                            {
-                                Thread.Sleep(timeout);
-                                i--;
-                            }
-                            if (i != 0) { tempMsg = "Flip-Flat closed.\r\n"; } else { tempMsg = "Timedout while Closing.\r\n"; }
+                            Thread.Sleep(timeout);
+                            i--;
                         }
-                    }
-                    // Prints the cover result; for a product without a cover tempMsg is still
-                    // empty.
-                    if (!SaveStatus) { Console.Write(tempMsg); }
-                    sb2.Append(tempMsg);
-                    // The AACmd action is sent right before LampOn.
-                    ff.Action("AACmd", string.Empty);
-                    ff.Action("LampOn", string.Empty);
-                    // The lamp gets 6 polls of 500 ms, about 3 s, to report Ready.
-                    i = 6;
-                    while ((ff.CalibratorState != CalibratorStatus.Ready) && (i != 0))
-                    {
-                        Thread.Sleep(timeout);
-                        i--;
-                    }
-                    // Brightness is read after the wait, so a timeout still reports the current
-                    // value in the log only through the timeout message.
-                    lampbrightness = ff.Brightness;
-                    if (i != 0) { tempMsg = "Light is on at brightness: " + lampbrightness.ToString() +"\r\n"; } else { tempMsg = "Timedout while waiting for light.\r\n"; }
-                    Console.Write(tempMsg);
-                    sb2.Append(tempMsg);
-                    tempMsg = string.Empty;
-                    break;
+                        if (ff.CoverState == CoverStatus.Closed) { tempMsg = "Flip-Flat closed.\r\n"; } else { tempMsg = "Timedout while closing.\r\n"; }
+                        Console.Write(tempMsg);
+                        sb2.Append(tempMsg);
+                        tempMsg = string.Empty;
+                        break;
 
-                case "lightoff":
-                    tempMsg = "Turning off light.\r\n";
-                    if (!SaveStatus) { Console.Write(tempMsg); }
-                    sb2.Append(tempMsg);
-                    tempMsg = string.Empty;
-                    // CalibratorOff was already sent while parsing; this only waits up to about 3
-                    // s for Off.
-                    i = 6;
-                    while ((ff.CalibratorState != CalibratorStatus.Off) && (i != 0))
+                    case "open":
+
+                        tempMsg = "Opening Flip-Flat.\r\n";
+                        if (!SaveStatus) { Console.Write(tempMsg); }
+                        sb2.Append(tempMsg);
+                        tempMsg = string.Empty;
+                        i = 30;
+                        while ((ff.CoverState != CoverStatus.Open) && (i != 0))
+                        {
+                            Thread.Sleep(timeout);
+                            i--;
+                        }
+                        if (ff.CoverState == CoverStatus.Open) { tempMsg = "Flip-Flat open.\r\n"; } else { tempMsg = "Timedout while opening.\r\n"; }
+                        Console.Write(tempMsg);
+                        sb2.Append(tempMsg);
+                        tempMsg = string.Empty;
+                        break;
+
+                    case "lighton":
+                        tempMsg = "Turning on Light.\r\n";
+                        if (!SaveStatus) { Console.Write(tempMsg); }
+                        sb2.Append(tempMsg);
+                        tempMsg = string.Empty;
+                        if (NoReporting)
+                        {
+                            // The light is switched on only with the cover closed; an open cover is
+                            // closed first.
+                            if (ff.CoverState == CoverStatus.Closed) { tempMsg = "Flip-Flat closed.\r\n"; }
+                            else
+                            {
+                                tempMsg = "Flip-Flat not closed.\r\n";
+                                if (!SaveStatus) { Console.Write(tempMsg); }
+                                sb2.Append(tempMsg);
+                                tempMsg = string.Empty;
+                                ff.CloseCover();
+                                tempMsg = "Closing Flip-Flat.\r\n";
+                                if (!SaveStatus) { Console.Write(tempMsg); }
+                                sb2.Append(tempMsg);
+                                tempMsg = string.Empty;
+                                i = 30;
+                                while ((ff.CoverState != CoverStatus.Closed) && (i != 0))
+                                {
+                                    Thread.Sleep(timeout);
+                                    i--;
+                                }
+                                if (ff.CoverState == CoverStatus.Closed) { tempMsg = "Flip-Flat closed.\r\n"; } else { tempMsg = "Timedout while Closing.\r\n"; }
+                            }
+                        }
+                        // Prints the cover result; for a product without a cover tempMsg is still
+                        // empty.
+                        if (!SaveStatus) { Console.Write(tempMsg); }
+                        sb2.Append(tempMsg);
+                        // The AACmd action is sent right before LampOn.
+                        ff.Action("AACmd", string.Empty);
+                        ff.Action("LampOn", string.Empty);
+                        // The lamp gets 6 polls of 500 ms, about 3 s, to report Ready.
+                        i = 6;
+                        while ((ff.CalibratorState != CalibratorStatus.Ready) && (i != 0))
+                        {
+                            Thread.Sleep(timeout);
+                            i--;
+                        }
+                        // Brightness is read after the wait, so a timeout still reports the current
+                        // value in the log only through the timeout message.
+                        lampbrightness = ff.Brightness;
+                        if (ff.CalibratorState == CalibratorStatus.Ready) { tempMsg = "Light is on at brightness: " + lampbrightness.ToString() +"\r\n"; } else { tempMsg = "Timedout while waiting for light.\r\n"; }
+                        Console.Write(tempMsg);
+                        sb2.Append(tempMsg);
+                        tempMsg = string.Empty;
+                        break;
+
+                    case "lightoff":
+                        tempMsg = "Turning off light.\r\n";
+                        if (!SaveStatus) { Console.Write(tempMsg); }
+                        sb2.Append(tempMsg);
+                        tempMsg = string.Empty;
+                        // CalibratorOff was already sent while parsing; this only waits up to about 3
+                        // s for Off.
+                        i = 6;
+                        while ((ff.CalibratorState != CalibratorStatus.Off) && (i != 0))
+                        {
+                            Thread.Sleep(timeout);
+                            i--;
+                        }
+                        if (ff.CalibratorState == CalibratorStatus.Off) { tempMsg = "Light is off.\r\n"; } else { tempMsg = "Timedout while waiting for light.\r\n"; }
+                        Console.Write(tempMsg);
+                        sb2.Append(tempMsg);
+                        tempMsg = string.Empty;
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                // A failure while waiting disconnects and exits with -1, as in the argument loop.
+                try
+                {
+                    ff.Connected = (false);
+                    Console.WriteLine("WARNING\r\n" + ex.Message + "\r\n");
+                    i = 30;   // Wait to finish
+                    while (i != 0)
                     {
-                        Thread.Sleep(timeout);
+                        Thread.Sleep(100);
                         i--;
                     }
-                    if (i != 0) { tempMsg = "Light is off.\r\n"; } else { tempMsg = "Timedout while waiting for light.\r\n"; }
-                    Console.Write(tempMsg);
-                    sb2.Append(tempMsg);
-                    tempMsg = string.Empty;
-                    break;
+                }
+                catch (Exception)
+                {
+                }
+                return -1;
             }
             // Disconnects before the log is written so the port is released even if the log write
             // fails.
