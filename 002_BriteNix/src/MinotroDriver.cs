@@ -30,8 +30,8 @@ namespace BriteNix
         private readonly System.Timers.Timer refreshTimer = new System.Timers.Timer();
 
         /// <summary>
-        /// Interval of the timer that raises timeToSendNextCommand; the worker also sleeps 20 ms
-        /// per loop, so commands go out at most about once per 20 ms.
+        /// Interval of the timer that raises timeToSendNextCommand; the worker sends one command
+        /// per tick, so commands go out at most once per interval.
         /// </summary>
         internal int MIN_MS_BETWEEN_CMDS { get; set; } = 25; // send a new command every x milliseconds
         #region Monitor variables
