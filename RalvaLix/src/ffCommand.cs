@@ -39,20 +39,20 @@ namespace RalvaLix
 
             ICoverCalibratorV1 ff = null;
             string tempMsg = string.Empty;
-            StringBuilder sb = new StringBuilder();
-            StringBuilder sbNoReport = new StringBuilder();
-            StringBuilder sb2 = new StringBuilder();
+            StringBuilder messageToLog = new StringBuilder();
+            StringBuilder silentMessage = new StringBuilder();
+            StringBuilder persistMessage = new StringBuilder();
             string ErrMsg = "WARNING Could not \r\nconnect to Minotro Product.\r\n";
-            int timeout = 500;
+            int sleepTime = 500;
             tempMsg = "\r\nMinotro Astro Flip-Flat/Flat-Man Controller\r\n";
-            sb.Append(tempMsg);
-            sb2.Append(tempMsg);
+            messageToLog.Append(tempMsg);
+            persistMessage.Append(tempMsg);
             tempMsg = string.Empty;
 
             DateTime date = DateTime.Now;
             tempMsg = date.ToString() + "\r\n";
-            sb.Append(tempMsg);
-            sb2.Append(tempMsg);
+            messageToLog.Append(tempMsg);
+            persistMessage.Append(tempMsg);
             tempMsg = string.Empty;
 
             string NewState = string.Empty;
@@ -115,12 +115,12 @@ namespace RalvaLix
                 }
                 return -1;
             }
-            sb.Append(tempMsg);
-            sb2.Append(tempMsg);
+            messageToLog.Append(tempMsg);
+            persistMessage.Append(tempMsg);
             tempMsg = string.Empty;
             tempMsg = "COMPORT:" + PortString + "\r\n";
-            sb.Append(tempMsg);
-            sb2.Append(tempMsg);
+            messageToLog.Append(tempMsg);
+            persistMessage.Append(tempMsg);
             tempMsg = string.Empty;
             bool IsConnected = false;
             // Port is already known to parse here; 65535 is only a fallback so the lookup below
@@ -197,9 +197,9 @@ namespace RalvaLix
             }
             if (!IsConnected)
             {
-                sb.Append(ErrMsg);
-                sb2.Append(ErrMsg);
-                Console.Write(sb);
+                messageToLog.Append(ErrMsg);
+                persistMessage.Append(ErrMsg);
+                Console.Write(messageToLog);
                 i = 30;   // Wait to finish
                 while (i != 0)
                 {
@@ -208,14 +208,14 @@ namespace RalvaLix
                 }
                 return -1;
             }
-            sb.Append(tempMsg);
-            sb2.Append(tempMsg);
+            messageToLog.Append(tempMsg);
+            persistMessage.Append(tempMsg);
             tempMsg = string.Empty;
-            bool SaveStatus = false;
+            bool silentMode = false;
             // True only for products with a cover; O and C are refused and light-on skips the
             // cover check when it is false.
-            bool NoReporting = (ff.CoverState != CoverStatus.NotPresent);
-            string lampstatus = string.Empty;
+            bool coverOpenedClosed = (ff.CoverState != CoverStatus.NotPresent);
+            string processArg = string.Empty;
             string brightness = string.Empty;
             int lampbrightness = 0;
             // Every argument, including the port in args[0], is scanned; only the first letter
@@ -226,16 +226,16 @@ namespace RalvaLix
                 {
                     // An empty argument throws here and lands in the catch, which disconnects and
                     // exits with -1.
-                    lampstatus = msg.Substring(0, 1).ToUpper();
+                    processArg = msg.Substring(0, 1).ToUpper();
                     // portint is reused as scratch; it is no longer needed after the connection is
                     // made.
-                    if (!int.TryParse(lampstatus, out portint))
+                    if (!int.TryParse(processArg, out portint))
                     {
                         {
-                            switch (lampstatus)
+                            switch (processArg)
                             {
                                 case "O":
-                                    if (NoReporting)
+                                    if (coverOpenedClosed)
                                     {
                                         ff.OpenCover();
                                         // Only the last cover or light command in the arguments
@@ -246,7 +246,7 @@ namespace RalvaLix
                                     else { tempMsg = "This product is not motorized\r\n"; }; 
                                     break;
                                 case "C":
-                                    if (NoReporting)
+                                    if (coverOpenedClosed)
                                     {
 
                                         ff.CloseCover();
@@ -264,8 +264,7 @@ namespace RalvaLix
                                     NewState = "lightoff";
                                     break;
                                 case "B":
-                                    int le = 0;
-                                    le = msg.Length - 1;
+                                    int le = msg.Length - 1;
                                     // The digits after B are the level, e.g. "B128" gives 128;
                                     // values are clamped to 0-255, and text that is not a number
                                     // or is beyond Int16 throws into the catch.
@@ -287,7 +286,7 @@ namespace RalvaLix
                                 case "S":
                                     // S suppresses the report and the closing pause and skips
                                     // writing the log file.
-                                    SaveStatus = true;
+                                    silentMode = true;
                                     break;
                                 case "P":
                                     tempMsg = "ProductID: " + ff.Action("ProductNumber", string.Empty);
@@ -314,7 +313,7 @@ namespace RalvaLix
                                     tempMsg = t.ToString();
                                     break;
                                 default:
-                                    tempMsg = lampstatus + " Command not recognized\r\n";
+                                    tempMsg = processArg + " Command not recognized\r\n";
                                     break;
                             }
                         }
@@ -338,19 +337,19 @@ namespace RalvaLix
                     }
                     return -1;
                 }
-                sb.Append(tempMsg);
-                sb2.Append(tempMsg);
+                messageToLog.Append(tempMsg);
+                persistMessage.Append(tempMsg);
                 tempMsg = string.Empty;
             }
-            if (SaveStatus)
+            if (silentMode)
             {
-                // sbNoReport is never appended to, so with S only the outcome lines below reach
+                // silentMessage is never appended to, so with S only the outcome lines below reach
                 // the console.
-                Console.Write(sbNoReport);
+                Console.Write(silentMessage);
             }
             else
             {
-                Console.Write(sb);
+                Console.Write(messageToLog);
             }
 
             // i counts remaining polls; the state is read once more after the wait to pick the
@@ -362,47 +361,47 @@ namespace RalvaLix
                 {
                     case "close":
                         tempMsg = "Closing Flip-Flat.\r\n";
-                        if (!SaveStatus) { Console.Write(tempMsg); }
-                        sb2.Append(tempMsg);
+                        if (!silentMode) { Console.Write(tempMsg); }
+                        persistMessage.Append(tempMsg);
                         tempMsg = string.Empty;
                         // 30 polls of 500 ms give the cover up to about 15 s to reach its end
                         // position.
                         i = 30;
                         while ((ff.CoverState != CoverStatus.Closed) && (i != 0))
                         {
-                            Thread.Sleep(timeout);
+                            Thread.Sleep(sleepTime);
                             i--;
                         }
                         if (ff.CoverState == CoverStatus.Closed) { tempMsg = "Flip-Flat closed.\r\n"; } else { tempMsg = "Timedout while closing.\r\n"; }
                         Console.Write(tempMsg);
-                        sb2.Append(tempMsg);
+                        persistMessage.Append(tempMsg);
                         tempMsg = string.Empty;
                         break;
 
                     case "open":
 
                         tempMsg = "Opening Flip-Flat.\r\n";
-                        if (!SaveStatus) { Console.Write(tempMsg); }
-                        sb2.Append(tempMsg);
+                        if (!silentMode) { Console.Write(tempMsg); }
+                        persistMessage.Append(tempMsg);
                         tempMsg = string.Empty;
                         i = 30;
                         while ((ff.CoverState != CoverStatus.Open) && (i != 0))
                         {
-                            Thread.Sleep(timeout);
+                            Thread.Sleep(sleepTime);
                             i--;
                         }
                         if (ff.CoverState == CoverStatus.Open) { tempMsg = "Flip-Flat open.\r\n"; } else { tempMsg = "Timedout while opening.\r\n"; }
                         Console.Write(tempMsg);
-                        sb2.Append(tempMsg);
+                        persistMessage.Append(tempMsg);
                         tempMsg = string.Empty;
                         break;
 
                     case "lighton":
                         tempMsg = "Turning on Light.\r\n";
-                        if (!SaveStatus) { Console.Write(tempMsg); }
-                        sb2.Append(tempMsg);
+                        if (!silentMode) { Console.Write(tempMsg); }
+                        persistMessage.Append(tempMsg);
                         tempMsg = string.Empty;
-                        if (NoReporting)
+                        if (coverOpenedClosed)
                         {
                             // The light is switched on only with the cover closed; an open cover is
                             // closed first.
@@ -410,18 +409,18 @@ namespace RalvaLix
                             else
                             {
                                 tempMsg = "Flip-Flat not closed.\r\n";
-                                if (!SaveStatus) { Console.Write(tempMsg); }
-                                sb2.Append(tempMsg);
+                                if (!silentMode) { Console.Write(tempMsg); }
+                                persistMessage.Append(tempMsg);
                                 tempMsg = string.Empty;
                                 ff.CloseCover();
                                 tempMsg = "Closing Flip-Flat.\r\n";
-                                if (!SaveStatus) { Console.Write(tempMsg); }
-                                sb2.Append(tempMsg);
+                                if (!silentMode) { Console.Write(tempMsg); }
+                                persistMessage.Append(tempMsg);
                                 tempMsg = string.Empty;
                                 i = 30;
                                 while ((ff.CoverState != CoverStatus.Closed) && (i != 0))
                                 {
-                                    Thread.Sleep(timeout);
+                                    Thread.Sleep(sleepTime);
                                     i--;
                                 }
                                 if (ff.CoverState == CoverStatus.Closed) { tempMsg = "Flip-Flat closed.\r\n"; } else { tempMsg = "Timedout while Closing.\r\n"; }
@@ -429,8 +428,8 @@ namespace RalvaLix
                         }
                         // Prints the cover result; for a product without a cover tempMsg is still
                         // empty.
-                        if (!SaveStatus) { Console.Write(tempMsg); }
-                        sb2.Append(tempMsg);
+                        if (!silentMode) { Console.Write(tempMsg); }
+                        persistMessage.Append(tempMsg);
                         // The AACmd action is sent right before LampOn.
                         ff.Action("AACmd", string.Empty);
                         ff.Action("LampOn", string.Empty);
@@ -438,7 +437,7 @@ namespace RalvaLix
                         i = 6;
                         while ((ff.CalibratorState != CalibratorStatus.Ready) && (i != 0))
                         {
-                            Thread.Sleep(timeout);
+                            Thread.Sleep(sleepTime);
                             i--;
                         }
                         // Brightness is read after the wait, so a timeout still reports the current
@@ -446,26 +445,26 @@ namespace RalvaLix
                         lampbrightness = ff.Brightness;
                         if (ff.CalibratorState == CalibratorStatus.Ready) { tempMsg = "Light is on at brightness: " + lampbrightness.ToString() +"\r\n"; } else { tempMsg = "Timedout while waiting for light.\r\n"; }
                         Console.Write(tempMsg);
-                        sb2.Append(tempMsg);
+                        persistMessage.Append(tempMsg);
                         tempMsg = string.Empty;
                         break;
 
                     case "lightoff":
                         tempMsg = "Turning off light.\r\n";
-                        if (!SaveStatus) { Console.Write(tempMsg); }
-                        sb2.Append(tempMsg);
+                        if (!silentMode) { Console.Write(tempMsg); }
+                        persistMessage.Append(tempMsg);
                         tempMsg = string.Empty;
                         // CalibratorOff was already sent while parsing; this only waits up to about 3
                         // s for Off.
                         i = 6;
                         while ((ff.CalibratorState != CalibratorStatus.Off) && (i != 0))
                         {
-                            Thread.Sleep(timeout);
+                            Thread.Sleep(sleepTime);
                             i--;
                         }
                         if (ff.CalibratorState == CalibratorStatus.Off) { tempMsg = "Light is off.\r\n"; } else { tempMsg = "Timedout while waiting for light.\r\n"; }
                         Console.Write(tempMsg);
-                        sb2.Append(tempMsg);
+                        persistMessage.Append(tempMsg);
                         tempMsg = string.Empty;
                         break;
                 }
@@ -492,22 +491,22 @@ namespace RalvaLix
             // Disconnects before the log is written so the port is released even if the log write
             // fails.
             ff.Connected = (false);
-            if (!SaveStatus)
+            if (!silentMode)
             {
                 StreamWriter stream = StreamWriter.Null;
                 try
                 {
                     // FFLog.txt resolves against the current working directory; Append creates it
                     // when absent and adds to it otherwise. Write failures are ignored.
-                    StreamWriter stream2 = new StreamWriter(new FileStream("FFLog.txt", System.IO.FileMode.Append));
-                    stream2.Write(sb2);
-                    stream2.Close();
+                    stream = new StreamWriter(new FileStream("FFLog.txt", System.IO.FileMode.Append));
+                    stream.Write(persistMessage);
+                    stream.Close();
                 }
                 catch (Exception)
                 {
                 }
             }
-            if (!SaveStatus)
+            if (!silentMode)
             {
                 // Same 3 s pause; skipped with S so scripted calls return at once.
                 i = 30;   // Wait to finish 30 * 100 = 3.00s
