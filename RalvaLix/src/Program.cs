@@ -37,7 +37,7 @@ namespace RalvaLix
             bool coverOpenedClosed = false;
             // Enumerated up front because both the A listing and the COM port check below depend
             // on it; each entry maps a driver ID to the COM port that driver reports.
-            Dictionary<string, string> deviceList = GetASCOMInstancs();
+            Dictionary<string, string> deviceList = GetASCOMInstances();
             int csecs = 30;
             string acmdVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
@@ -92,8 +92,7 @@ namespace RalvaLix
                     Resp.Append(deviceList.Count +" Northwind Device(s) Found:\n");
                     foreach (KeyValuePair<string, string> keyValue in deviceList)
                     {
-                        CoverCalibrator deviceMotor = null;
-                        deviceMotor = new CoverCalibrator(keyValue.Key);
+                        CoverCalibrator deviceMotor = new CoverCalibrator(keyValue.Key);
                         Resp.Append(deviceMotor.Action("DeviceNameRaw", string.Empty).Replace(" ", ""));
                         Resp.Append(" on " + keyValue.Value + ",\n");
                         deviceMotor.Dispose();
@@ -124,7 +123,7 @@ namespace RalvaLix
             }
             else // nope, no comport and it's not something else, error
             {
-                response = args[0].ToString() + " WARNING No COM port specified \r\nor incorrect format.\r\n";
+                response = args[0] + " WARNING No COM port specified \r\nor incorrect format.\r\n";
                 Console.WriteLine(response);
                 csecs = 30;
                 while (csecs != 0)
@@ -172,7 +171,7 @@ namespace RalvaLix
             }
             if (!retVal) // no device on that comport
             {
-                response = "No Northwind device on " + "COM" + comPortIn.ToString();
+                response = "No Northwind device on " + comPortstring;
                 Console.WriteLine(response);
                 csecs = 30;
                 while (csecs != 0)
@@ -292,8 +291,7 @@ namespace RalvaLix
                             lastClosedOpened = "lightoff";
                             break;
                         case "B": //"SetBrightness"  
-                            int size = 0;
-                            size = a.Length - 1;
+                            int size = a.Length - 1;
                             // The text after B is parsed as a 16-bit integer and then clamped to
                             // 0..255, so "B300" sends 255 and "B-5" sends 0; a missing or
                             // non-numeric value throws, which disconnects and returns -1.
@@ -328,8 +326,7 @@ namespace RalvaLix
                                 Resp.Append(deviceList.Count + " Northwind Device(s) Found:\n");
                                 foreach (KeyValuePair<string, string> keyValue in deviceList)
                                 {
-                                    CoverCalibrator deviceMotor = null;
-                                    deviceMotor = new CoverCalibrator(keyValue.Key);
+                                    CoverCalibrator deviceMotor = new CoverCalibrator(keyValue.Key);
                                     Resp.Append(deviceMotor.Action("DeviceNameRaw", string.Empty).Replace(" ", ""));
                                     Resp.Append(" on " + keyValue.Value + ",\n");
                                     deviceMotor.Dispose();
@@ -381,7 +378,7 @@ namespace RalvaLix
             else
                 Console.Write(messageToLog);
 
-            csecs = 00;
+            csecs = 0;
             // Only the last of O, C, L or D on the command line is waited on here, because each
             // case overwrites lastClosedOpened; earlier cover moves were sent but are not
             // confirmed.
@@ -597,7 +594,7 @@ namespace RalvaLix
         /// ask its COM port, so a driver that fails there throws out of Main before any argument is
         /// handled.
         /// </summary>
-        private static Dictionary<string, string> GetASCOMInstancs()
+        private static Dictionary<string, string> GetASCOMInstances()
         {
             Dictionary<string, string> profileList = new Dictionary<string, string>();
             using (var profile = new ASCOM.Utilities.Profile())

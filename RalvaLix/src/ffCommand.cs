@@ -21,7 +21,7 @@ namespace RalvaLix
         {
             // Maps each registered driver ID to the COM port it reports; probed once up front and
             // reused by the list, port check and driver choice below.
-            Dictionary<string, string> dASCOMDrivers = GetASCOMInstancs();
+            Dictionary<string, string> dASCOMDrivers = GetASCOMInstances();
             // Counts down 30 sleeps of 100 ms (about 3 s) so the message stays visible before the
             // console window closes.
             int i = 30;   // Wait to finish
@@ -63,7 +63,7 @@ namespace RalvaLix
 
             // A numeric first argument is the port number; "A" lists devices and "SETUP" opens the
             // driver dialog, and both return before any device is connected.
-            if (int.TryParse(args[0], out portint) == true)
+            if (int.TryParse(args[0], out portint))
             {
                 PortString = args[0];
             }
@@ -106,7 +106,7 @@ namespace RalvaLix
             }
             else
             {
-                tempMsg = (args[0].ToString()) + " WARNING No COM port specified \r\nor incorrect format.\r\n"; Console.WriteLine(tempMsg);
+                tempMsg = args[0] + " WARNING No COM port specified \r\nor incorrect format.\r\n"; Console.WriteLine(tempMsg);
                 i = 30;   // Wait to finish
                 while (i != 0)
                 {
@@ -149,7 +149,7 @@ namespace RalvaLix
 
             if (!IsConnected)
             {
-                tempMsg = "No AA device on COM" + (portint).ToString(); Console.WriteLine(tempMsg);
+                tempMsg = "No AA device on " + ComPort; Console.WriteLine(tempMsg);
                 i = 30;   // Wait to finish
                 while (i != 0)
                 {
@@ -295,7 +295,7 @@ namespace RalvaLix
                                     StringBuilder t = new StringBuilder();
                                     if (dASCOMDrivers.Count > 0)
                                     {
-                                        t.Append(dASCOMDrivers.Count.ToString() + " Minotro Device(s) Found:\n");
+                                        t.Append(dASCOMDrivers.Count + " Minotro Device(s) Found:\n");
                                        foreach (KeyValuePair<string, string> pair in dASCOMDrivers)
                                        {
                                             CoverCalibrator dev = new CoverCalibrator(pair.Key);
@@ -522,7 +522,7 @@ namespace RalvaLix
         /// Lists registered CoverCalibrator drivers whose ID contains DriverRoot, in key order,
         /// with each driver's COMPort action result.
         /// </summary>
-        private static Dictionary<string, string> GetASCOMInstancs()
+        private static Dictionary<string, string> GetASCOMInstances()
         {
             Dictionary<string, string> d = new Dictionary<string, string>();
             using (ASCOM.Utilities.Profile p = new Profile())
