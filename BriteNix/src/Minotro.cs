@@ -90,15 +90,15 @@ namespace BriteNix
             }
         }
 
-        public string Description => @"Universal Driver for Jalrobex Minotro Devices.";
+        public string Description => Device.Shared.Description;
 
         public string DriverInfo => Device.Shared.DriverInfo;
 
-        public string DriverVersion => "1.0";
+        public string DriverVersion => Device.Shared.Version;
 
-        public short InterfaceVersion => 1;
+        public short InterfaceVersion => Device.Shared.InterfaceVersion;
 
-        public string Name => "Minotro Driver";
+        public string Name => Device.Shared.Name;
 
         public IList<string> SupportedActions => new List<string>();
 

@@ -52,7 +52,7 @@ namespace BriteNix
         {
             get
             {
-                return "Universal Driver for Jalrobex Minotro Devices.";
+                return Device.Shared.Description;
             }
         }
 
@@ -70,19 +70,19 @@ namespace BriteNix
         /// <summary>
         /// Return the driver version - should follow the convention major.minor - not SemVer.
         /// </summary>
-        public string DriverVersion => "1.0";
+        public string DriverVersion => Device.Shared.Version;
 
         /// <summary>
         /// The ASCOM standard which this driver adheres to.
         /// </summary>
-        public short InterfaceVersion => 1;
+        public short InterfaceVersion => Device.Shared.InterfaceVersion;
 
         /// <summary>
         /// Return the device's description.
         /// </summary>
         public string Name
         {
-            get { return "Minotro Driver"; }
+            get { return Device.Shared.Name; }
         }
 
 
