@@ -48,7 +48,7 @@ namespace BriteNix
 
         #region Receive Timeout
 
-        private readonly System.Diagnostics.Stopwatch OpenCloseTimer = new System.Diagnostics.Stopwatch();
+        private readonly Stopwatch OpenCloseTimer = new Stopwatch();
 
         #endregion
         int FailedParse = 0;
@@ -78,7 +78,7 @@ namespace BriteNix
 
             // Commands queued before a reconnect would otherwise go out as soon as the worker
             // starts again.
-            while (pendingCommands.TryDequeue(out string str) == true) { }      // Clear any pending commands
+            while (pendingCommands.TryDequeue(out string str)) { }      // Clear any pending commands
 
             int i = 0;
             // Up to three attempts to get a "P" reply, sent directly before the worker exists. The
@@ -180,8 +180,7 @@ namespace BriteNix
                 return; // its already running. all is good
             }
 
-            ThreadStart threadStart = new ThreadStart(DeviceCommunicationThreadWorker);
-            receiveThread = new Thread(threadStart)
+            receiveThread = new Thread(DeviceCommunicationThreadWorker)
             {
                 IsBackground = true
             };
@@ -420,7 +419,7 @@ namespace BriteNix
             int bytesToRead;
             // Every reply is taken as 8 characters; ParseReceivedString reads up to index 6 of it.
             int responseBytesToRead = 8;
-            System.Diagnostics.Stopwatch localTimer = new System.Diagnostics.Stopwatch();
+            Stopwatch localTimer = new Stopwatch();
             localTimer.Start();
             do
             {

@@ -14,7 +14,7 @@ namespace BriteNix
     internal class XL2 : ICoverCalibratorV1
     {
         private readonly DmxController controller;
-        public System.Collections.Generic.IList<string> SupportedActions => new List<string>();
+        public IList<string> SupportedActions => new List<string>();
 
         public CalibratorStatus CalibratorState { get; private set; } = CalibratorStatus.Unknown;
 
@@ -108,7 +108,7 @@ namespace BriteNix
         {
             AssertConnection();
             // Brightness 0 is what turns the panel off; there is no separate off command.
-            controller.SetPannelBrightness((byte)0);
+            controller.SetPanelBrightness(0);
             Brightness = 0;
             CalibratorState = CalibratorStatus.Off;
         }
@@ -123,7 +123,7 @@ namespace BriteNix
             AssertConnection();
             if (Brightness < 0 || Brightness > MaxBrightness) { throw new InvalidValueException(); }
             // The cast is safe because the range check above limits Brightness to 0–255.
-            controller.SetPannelBrightness((byte)Brightness);
+            controller.SetPanelBrightness((byte)Brightness);
             this.Brightness = Brightness;
             CalibratorState = CalibratorStatus.Ready;
         }

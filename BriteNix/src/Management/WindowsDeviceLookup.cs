@@ -102,8 +102,7 @@ namespace BriteNix.Management
         private static string FTDIVersionToString(UInt32 version)
         {
             var versionBytes = BitConverter.GetBytes(version);
-            var str = String.Format("{0}.{1}.{2}.{3}", versionBytes[2].ToString("X"), versionBytes[1].ToString("X"), versionBytes[0].ToString("X"), "0");
-            return str;
+            return String.Format("{0}.{1}.{2}.{3}", versionBytes[2].ToString("X"), versionBytes[1].ToString("X"), versionBytes[0].ToString("X"), "0");
         }
 
         /// <summary>
@@ -159,7 +158,7 @@ namespace BriteNix.Management
             if (numdevs > 0)
             {
                 // Upper bound is exclusive, so this covers indices 0 to numdevs - 1.
-                Parallel.For(long.Parse("0"), long.Parse(numdevs.ToString()), (i) =>
+                Parallel.For(0L, numdevs, (i) =>
                 {
                     try
                     {
@@ -198,7 +197,7 @@ namespace BriteNix.Management
                         index = ftDeviceInfoNode.Description.IndexOf('\0');
                         if (index != -1) ftDeviceInfoNode.Description = ftDeviceInfoNode.Description.Substring(0, index);
 
-                        IntPtr _ftHandle = (IntPtr)0;
+                        IntPtr _ftHandle = IntPtr.Zero;
                         // Flag 1 opens by serial number. One retry follows after 10 ms, and the
                         // second result is not checked.
                         if (FT_OpenEx(Encoding.ASCII.GetString(sn), 1, ref _ftHandle) != 0)
@@ -323,9 +322,7 @@ namespace BriteNix.Management
                     string realName = string.Empty;
                     var properties = managementBaseObject.Properties.Cast<PropertyData>().ToList();
 
-                    var caption = properties.Cast<PropertyData>()
-                        .ToList()
-                        .FirstOrDefault(p => p.Name == "Caption");
+                    var caption = properties.FirstOrDefault(p => p.Name == "Caption");
 
                     foreach (string s in deviceNames)
                     {
@@ -335,7 +332,7 @@ namespace BriteNix.Management
                         }
                     }
 
-                    r.Add(new Tuple<string, string>(realName, managementBaseObject.Properties.Cast<PropertyData>()
+                    r.Add(new Tuple<string, string>(realName, properties
                         .FirstOrDefault(p => p.Name == "DeviceID").Value.ToString()));
                     managementBaseObject.Dispose();
                 }

@@ -56,7 +56,7 @@ namespace BriteNix.Device.XL2
         /// <summary>
         /// Channel 1 carries panel brightness, and 0 turns it off.
         /// </summary>
-        internal void SetPannelBrightness(Byte value)
+        internal void SetPanelBrightness(Byte value)
         {
             SetChannelBrightness(1, value);
         }
@@ -131,7 +131,7 @@ namespace BriteNix.Device.XL2
             try
             {
                 if (TurnOffOnDisconnect)
-                    SetPannelBrightness(0);
+                    SetPanelBrightness(0);
 
                 Logging.Information($"Disconnected from XL2");
             }

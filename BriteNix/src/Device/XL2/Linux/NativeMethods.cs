@@ -86,7 +86,7 @@ namespace BriteNix.Device.XL2.Linux
         {
             // nr takes bits 0-7, type 8-15, size 16-29 and dir 30-31. Size is not masked, so a
             // value over 14 bits spills into dir.
-            return (nuint)(uint)((dir << IOC_DIRSHIFT) | (((int)type) << IOC_TYPESHIFT) | (nr) | (size << IOC_SIZESHIFT));
+            return (nuint)(uint)((dir << IOC_DIRSHIFT) | (type << IOC_TYPESHIFT) | nr | (size << IOC_SIZESHIFT));
         }
 
         public static nuint IOW(int type, int nr, int size)
@@ -127,7 +127,7 @@ namespace BriteNix.Device.XL2.Linux
         /// </summary>
         public static int cfsetspeed(ref termios termios, uint speed)
         {
-            termios.c_cflag &= ~(UInt32)CBAUD;
+            termios.c_cflag &= ~CBAUD;
             termios.c_cflag |= BOTHER;
             termios.c_ispeed = speed;
             termios.c_ospeed = speed;

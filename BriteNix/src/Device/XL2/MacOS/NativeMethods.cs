@@ -22,12 +22,12 @@ namespace BriteNix.Device.XL2.MacOS
 
         static nuint _IOW(byte group, byte num, int len)
         {
-            return _IOC(IOC_IN, group, num, (int)len);
+            return _IOC(IOC_IN, group, num, len);
         }
 
         static nuint _IOC(uint inout, byte group, byte num, int len)
         {
-            return (uint)(inout | (uint)(len << 16) | ((uint)group << 8) | num);
+            return inout | (uint)(len << 16) | ((uint)group << 8) | num;
         }
     }
 }
